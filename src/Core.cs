@@ -1,0 +1,429 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Xamarin.InsightsCore.Json;
+
+namespace Xamarin.InsightsCore
+{
+    internal class Core
+    {
+        internal WebApi WebApi;
+		private bool disableCollection;
+        private bool disableDataCommunication;
+	    private bool silentDisable;
+	    private volatile string userIdentity;
+        public Core ()
+        {
+            DisableExceptionCatching = false;
+			disableDataCommunication = false;
+			silentDisable = false;
+			userIdentity = "";
+			disableCollection = false;
+        }
+        public bool ForceDataCommunication
+        {
+            get { return WebApi.networkAvailability.ForceCommunication; }
+            set { WebApi.networkAvailability.ForceCommunication = value; }
+        }
+
+	    public bool DisableCollection
+	    {
+			get { return disableCollection; }
+		    set 
+			{
+				if (!value)
+				{
+					WebApi.QueueCommunication();
+				}
+
+			    disableCollection = value;
+		    }
+	    }
+
+	    public bool DisableDataCommunication
+	    {
+			get { return disableDataCommunication; }
+            set 
+            {
+                WebApi.networkAvailability.IsActive = !value;
+                disableDataCommunication = value;
+				WebApi.QueueCommunication();
+			}
+		}
+
+	    public bool DisableExceptionCatching{ get; set; }
+
+	    private bool DoChecks()
+	    {
+			if (WebApi == null)
+			{
+				throw new InsightsIsNotInitialized();
+			}
+
+			return silentDisable || DisableCollection;
+	    }
+		
+	    private readonly CachedString cachedIdentity = new CachedString("xamInsightsIdentity.hash", false);
+	    private readonly CachedString cachedDeviceInfo = new CachedString("xamInsightsDeviceInfo.hash", false);
+
+        private void HandleInternalException(object source, PortableUnhandledExceptionEventArgs arguments)
+        {
+        	var e = arguments.Exception;
+			if (DoChecks())
+			{
+				return;
+			}
+
+			silentDisable = arguments.DisableInsights;
+
+			Device.PlatformServices.LogDebug("Internal Exception Detected: " + e);
+			WebApi.SubmitExceptionAndSave(e, ReportSeverity.Error, "X-Unhandled-Exception");
+        }
+		
+        public void Initialize (string apiKey)
+        {
+            Initialize(new WebApi(apiKey, "https://collector.example/api"));
+        }
+
+        public void Initialize(WebApi mockWebApi)
+        {
+            if (WebApi != null)
+            {
+                return;
+            }
+
+            WebApi = mockWebApi;
+
+            Device.PlatformServices.InternalException += HandleInternalException;
+            Device.PlatformServices.UnhandledException += PlatformServicesOnUnhandledException;
+            
+            TaskScheduler.UnobservedTaskException += TaskSchedulerOnUnobservedTaskException;
+
+            Utilities.Delay (5000).ContinueWith(task => DeviceInfoCheck());
+            Track("X-App-State", new Dictionary<string, string> {{"Status", "Started"}});
+            Device.PlatformServices.BackgroundStateChange += (sender, change) => OnBackgroundStateChange(change.IsBackgrounded);
+
+            Device.PlatformServices.Terminating += (source, args) => OnTerminating();
+
+            Device.PlatformServices.NewCrashBlob += OnNewCrashBlob;                     
+
+            Device.PlatformServices.NetworkChanged += OnNetworkChanged;
+            Device.PlatformServices.Ready();
+
+
+            MessageBus.AddListener(MessageBusEvent.SendDeviceInfo, (name, data) => DeviceInfoCheck(true));
+        }
+        
+        private void OnNetworkChanged(object sender, FuzzyNetworkChangeEventArgs fuzzyNetworkChangeEventArgs)
+        {
+        	var e = fuzzyNetworkChangeEventArgs.State;
+            WebApi.networkAvailability.NetworkState = e;
+            WebApi.QueueCommunication();
+        }
+		
+        private void OnNewCrashBlob(object source, PortableCrashBlobEventArgs args)
+        {
+        	if (DoChecks())
+			{
+				return;
+			}
+
+			var blob = args.Blob;
+			var type = args.BlobType;
+            try
+            {
+				WebApi.SubmitCrashBlob (blob, type);				
+            }
+        	catch (Exception e)
+            {
+				Device.PlatformServices.EmitInternalException (e, false);
+            }
+        }
+
+        private bool CacheIdentify(string uid, IDictionary<string, string> data)
+        {
+            var newIdentity = new Identity(uid, data);
+			return cachedIdentity.Update(newIdentity.GetRepresentation());
+        }
+        
+        public void Identify (string uid, string key, string value)
+        {
+            if (DoChecks())
+            {
+                return;
+            }
+
+            userIdentity = uid;
+
+			try
+			{
+				if (CacheIdentify (uid, new Dictionary<string, string> { { key, value } }))
+				{
+					WebApi.SubmitIdentifyInformation (uid, key, value);				
+				}
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+
+        public void Identify(string uid, IDictionary<string, string> data)
+        {
+            if (DoChecks())
+            {
+                return;
+            }
+
+            userIdentity = uid;
+
+			try
+			{
+				if (CacheIdentify (uid, data))
+				{
+					WebApi.SubmitIdentifyInformation (uid, data);
+				}
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+
+		public void Track(string uid, IDictionary<string, string> table = null)
+		{
+			if (DoChecks())
+			{
+				return;
+			}
+
+			try
+			{
+				WebApi.SubmitTrackInformation(uid, table);
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+		
+		public ITrackHandle TrackTime(string uid, IDictionary<string, string> table = null)
+		{
+			if (DoChecks())
+			{
+				return null;
+			}
+
+			return new TrackHandle(uid, table, (source, args) =>
+			{
+				try
+				{
+					WebApi.SubmitTrackInformation(args.Uid, args.Table);
+				}
+				catch (Exception e)
+				{
+					Device.PlatformServices.EmitInternalException(e, false);
+				}
+			});
+		}
+
+		public void Report(Exception exception = null, ReportSeverity warningLevel = ReportSeverity.Warning)
+		{
+			if (DoChecks())
+			{
+				return;
+			}
+
+			if (exception == null)
+			{
+				return;
+			}
+
+			try
+			{
+				WebApi.SubmitException (exception, warningLevel, "X-Handled-Exception");
+			}	
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+
+		public void Report(Exception exception, IDictionary extraData, ReportSeverity warningLevel = ReportSeverity.Warning)
+		{
+			if (DoChecks())
+			{
+				return;
+			}
+
+			if (exception == null)
+			{
+				return;
+			}
+
+			if (extraData != null)
+			{
+				foreach (DictionaryEntry iter in extraData)
+				{
+					exception.Data[iter.Key] = iter.Value;
+				}
+			}		
+
+			try
+			{
+				Report (exception, warningLevel);
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+		
+		public void Report(Exception exception, string key, string value, ReportSeverity warningLevel = ReportSeverity.Warning)
+		{
+			if (DoChecks())
+			{
+				return;
+			}
+
+			if (exception == null)
+			{
+				return;
+			}
+
+			try
+			{
+				exception.Data[key] = value;
+				Report (exception, warningLevel);
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+		public void ReportCrashBlob(byte[] blob, string type)
+		{
+			if (DoChecks())
+			{
+				return;
+			}
+
+			try
+			{
+				WebApi.SubmitCrashBlob (blob, type);
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+
+		private void OnBackgroundStateChange(bool backgroundState)
+		{
+			Device.PlatformServices.LogDebug("Background state change event");
+			try
+			{
+				Track ("X-App-State", new Dictionary<string, string> { { "Status", backgroundState ? "Background" : "Resumed" } });
+			}
+			catch (Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+		}
+
+        private void OnTerminating()
+        {
+			if (DoChecks())
+			{
+				return;
+			}
+
+			try
+			{
+
+				Track ("X-App-State", new Dictionary<string, string> { { "Status", "Terminated" } });
+				WebApi.SaveBlocking ();
+			}
+			catch(Exception e)
+			{
+				Device.PlatformServices.EmitInternalException(e, false);
+			}
+        }
+
+	    internal bool DeviceInfoChanged(DeviceInfoData deviceInfoData)
+	    {
+			string device_info_from_disk = IOWriter.ReadDiskImage ("xamInsightsDeviceInfo.hash");
+			return string.Compare (device_info_from_disk, deviceInfoData.GetRepresentation (), StringComparison.CurrentCulture) != 0;
+	    }
+
+        private void DeviceInfoCheck(bool forceUpdate = false)
+        {
+			if (DoChecks ())
+			{
+				return;
+			}
+
+			var dataTask = Device.PlatformServices.GetDeviceInfoData();
+            dataTask.Wait();
+            var deviceInfoData = dataTask.Result;
+
+            if(cachedDeviceInfo.Update(deviceInfoData.GetRepresentation()) || forceUpdate)
+            {                
+				WebApi.SubmitDeviceInfo(new DeviceInfo(deviceInfoData));                
+            }
+        }
+		
+		internal void WriteStoredDeviceInfohash(DeviceInfoData deviceInfoData)
+		{
+			IOWriter.WriteDiskImage ("xamInsightsDeviceInfo.hash", deviceInfoData.GetRepresentation());
+		}
+        private void OnUnhandledException(Exception exception)
+        {
+            if (DoChecks())
+            {
+                return;
+            }
+            
+			if (DisableExceptionCatching)
+            {
+                return;
+            }
+
+            Device.PlatformServices.LogDebug(exception.ToString());
+            try
+            {
+                Track ("X-App-State", new Dictionary<string, string> { { "Status", "Crashed" } });
+				WebApi.SubmitExceptionAndSave(exception, ReportSeverity.Error, "X-Unhandled-Exception");
+            }
+            catch (Exception)
+            {
+                Device.PlatformServices.LogDebug("Could not send exception, just saving.. ");
+                WebApi.SaveBlocking();
+            }
+        }
+        
+        private void PlatformServicesOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
+        {
+			if (DoChecks())
+			{
+				return;
+			}
+
+			Device.PlatformServices.UnhandledException -= PlatformServicesOnUnhandledException;
+            var exception = portableUnhandledExceptionEventArgs.Exception;
+            OnUnhandledException (exception);
+        }
+
+        private void TaskSchedulerOnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs unobservedTaskExceptionEventArgs)
+        {
+            if (DoChecks())
+            {
+                return;
+            }
+
+            TaskScheduler.UnobservedTaskException -= TaskSchedulerOnUnobservedTaskException;
+            OnUnhandledException (unobservedTaskExceptionEventArgs.Exception);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Xamarin.InsightsCore
+{
+	interface IMockUnhandledExceptionEventEmitter
+	{
+		event EventHandler<PortableUnhandledExceptionEventArgs> UnhandledException;
+	}
+}

@@ -1,0 +1,8 @@
+namespace Xamarin.InsightsCore
+{
+	internal enum JsonDebug
+	{
+		Enabled,
+		Disabled,
+	}
+}

@@ -1,0 +1,7 @@
+namespace Xamarin.InsightsCore
+{
+	internal enum MessageBusEvent
+	{
+		SendDeviceInfo
+	}
+}

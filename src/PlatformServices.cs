@@ -1,0 +1,527 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Xamarin.InsightsCore.Json;
+using Xamarin.InsightsCore.States;
+using Environment = System.Environment;
+
+namespace Xamarin.InsightsCore
+{
+    internal class PlatformServices : IPlatformServices
+    {
+        public delegate void UnhandledExceptionMockHandler(Exception exception);
+
+        private event EventHandler<PortableUnhandledExceptionEventArgs> UnhandledExceptionEvent;
+
+        private event EventHandler<PortableUnhandledExceptionEventArgs> InsightsInternalException;
+
+        private event EventHandler<BackgroundedChangedEventArgs> BackgroundedChanged;
+
+        private event EventHandler<EventArgs> TerminatingEvent;
+
+        private event EventHandler<PortableCrashBlobEventArgs> NewCrashBlobEvent;
+
+        private event EventHandler<FuzzyNetworkChangeEventArgs> NetworkChangedEvent;
+
+        private bool isSuspended = false;
+
+        private string versionIdentifier { get; set; }
+
+        private string clientNamespaceIdentifier { get; set; }
+
+        public string OverrideCacheDirectory;
+
+        public PlatformServices(string versionIdentifier, string clientNamespaceIdentifier, string cacheDirectoryOverride = null)
+        {
+            this.versionIdentifier = versionIdentifier;
+            this.clientNamespaceIdentifier = clientNamespaceIdentifier;
+            this.OverrideCacheDirectory = cacheDirectoryOverride;
+
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
+            LogDebug("Attaching unhandled exception handler");
+        }
+
+        public PlatformServices(IMockUnhandledExceptionEventEmitter eventEmitter)
+        {
+            if (eventEmitter != null)
+                eventEmitter.UnhandledException += MockOnUnhandledException;
+        }
+
+        private void MockOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
+        {
+            this.UnhandledExceptionEvent(sender, portableUnhandledExceptionEventArgs);
+        }
+
+        private void HandleException(object sender, Exception exception)
+        {
+			var args = new PortableUnhandledExceptionEventArgs { Exception = exception };
+			LogDebug("Handling exception: " + exception);
+            this.UnhandledExceptionEvent(sender, args);
+        }
+
+        private void CurrentDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
+        {
+            var exception = (Exception)unhandledExceptionEventArgs.ExceptionObject;
+            HandleException(sender, exception);
+        }
+
+        public event EventHandler<PortableUnhandledExceptionEventArgs> UnhandledException
+        {
+            add
+            {
+                var handler = this.UnhandledExceptionEvent;
+                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.UnhandledExceptionEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = this.UnhandledExceptionEvent;
+                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.UnhandledExceptionEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public event EventHandler<PortableUnhandledExceptionEventArgs> InternalException
+        {
+            add
+            {
+                var handler = this.InsightsInternalException;
+                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.InsightsInternalException, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = this.InsightsInternalException;
+                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.InsightsInternalException, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public event EventHandler<BackgroundedChangedEventArgs> BackgroundStateChange
+        {
+            add
+            {
+                var handler = this.BackgroundedChanged;
+                EventHandler<BackgroundedChangedEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<BackgroundedChangedEventArgs> value2 = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<BackgroundedChangedEventArgs>>(ref this.BackgroundedChanged, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = this.BackgroundedChanged;
+                EventHandler<BackgroundedChangedEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<BackgroundedChangedEventArgs> value2 = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<BackgroundedChangedEventArgs>>(ref this.BackgroundedChanged, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public event EventHandler<EventArgs> Terminating
+        {
+            add
+            {
+                var handler = this.TerminatingEvent;
+                EventHandler<EventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.TerminatingEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = TerminatingEvent;
+                EventHandler<EventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.TerminatingEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public event EventHandler<PortableCrashBlobEventArgs> NewCrashBlob
+        {
+            add
+            {
+                var handler = this.NewCrashBlobEvent;
+                EventHandler<PortableCrashBlobEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableCrashBlobEventArgs> value2 = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableCrashBlobEventArgs>>(ref this.NewCrashBlobEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = this.NewCrashBlobEvent;
+                EventHandler<PortableCrashBlobEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<PortableCrashBlobEventArgs> value2 = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableCrashBlobEventArgs>>(ref this.NewCrashBlobEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public event EventHandler<FuzzyNetworkChangeEventArgs> NetworkChanged
+        {
+            add
+            {
+                var handler = this.NetworkChangedEvent;
+                EventHandler<FuzzyNetworkChangeEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<FuzzyNetworkChangeEventArgs> value2 = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Combine(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<FuzzyNetworkChangeEventArgs>>(ref this.NetworkChangedEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+            remove
+            {
+                var handler = this.NetworkChangedEvent;
+                EventHandler<FuzzyNetworkChangeEventArgs> handler2;
+                do
+                {
+                    handler2 = handler;
+                    EventHandler<FuzzyNetworkChangeEventArgs> value2 = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Remove(handler2, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<FuzzyNetworkChangeEventArgs>>(ref this.NetworkChangedEvent, value2, handler2);
+                } while (handler != handler2);
+            }
+        }
+
+        public void Ready()
+        {
+            if (NetworkChangedEvent != null)
+            {
+                NetworkChangedEvent(this, new FuzzyNetworkChangeEventArgs(FuzzyNetworkState.Unlimited));
+            }
+        }
+
+        public void InjectMockEventEmitter(IMockUnhandledExceptionEventEmitter eventEmitter)
+        {
+            if (eventEmitter != null)
+                eventEmitter.UnhandledException += MockOnUnhandledException;
+        }
+
+        public Assembly[] GetAssemblies()
+        {
+            return AppDomain.CurrentDomain.GetAssemblies();
+        }
+
+        public string GenerateHash(string input)
+        {
+            var hash = new SHA512Managed();
+            var hashBytes = hash.ComputeHash(Encoding.Unicode.GetBytes(input));
+            return BitConverter.ToString(hashBytes);
+        }
+
+        public void EmitInternalException(Exception exception, bool disableInsights = false)
+        {
+            if (this.InsightsInternalException == null)
+            {
+                return;
+            }
+
+            try
+            {
+                this.InsightsInternalException(this, new PortableUnhandledExceptionEventArgs(exception, disableInsights));    
+            }
+            catch (NullReferenceException)
+            {
+                // Failure could very well be that event handlers aren't attached, ignore.
+                // Also can be thrown if the event handlers are removed between check and dispatch. Probably still indicative that they aren't available.
+            }
+            
+        }
+
+        public void EmitTerminating()
+        {
+            if (this.TerminatingEvent == null)
+            {
+                return;
+            }
+
+            try
+            {
+                this.TerminatingEvent(this, null);
+            }
+            catch (NullReferenceException)
+            {
+                // Failure could very well be that event handlers aren't attached, ignore.
+                // Also can be thrown if the event handlers are removed between check and dispatch. Probably still indicative that they aren't available.
+            }
+        }
+
+        public void SetBackgroundState(bool isSuspendedState)
+        {
+            if (isSuspendedState == isSuspended)
+            {
+                // Ignore repeats
+                return;
+            }
+
+            isSuspended = isSuspendedState;
+
+            if (this.BackgroundedChanged == null)
+            {
+                return;
+            }
+
+            try
+            {
+                this.BackgroundedChanged(this, new BackgroundedChangedEventArgs(isSuspended));
+            }
+            catch (NullReferenceException)
+            {
+                // Failure could very well be that event handlers aren't attached, ignore.
+                // Also can be thrown if the event handlers are removed between check and dispatch. Probably still indicative that they aren't available.
+            }
+        }
+
+        public bool IsBackgrounded()
+        {
+            return isSuspended;
+        }
+
+        public IExceptionProcessor GetExceptionProcessor()
+        {
+            return new DefaultExceptionProcessor();
+        }
+
+        public string GetDeviceId()
+        {
+            var interfaces = NetworkInterface.GetAllNetworkInterfaces();
+            var physicalAddress = interfaces.Aggregate("", (current, nic) => current + nic.GetPhysicalAddress());
+            var hash = new SHA512Managed();
+            var hashBytes = hash.ComputeHash(Encoding.UTF8.GetBytes(physicalAddress));
+            return BitConverter.ToString(hashBytes);
+        }
+
+        public Task<AppState> GetAppState()
+        {
+            return Task.Factory.StartNew(GetAppStateBlocking);
+        }
+
+        public Task<DeviceState> GetDeviceState()
+        {
+            return Task.Factory.StartNew(GetDeviceStateBlocking);
+        }
+
+        public Task<DeviceInfoData> GetDeviceInfoData()
+        {
+            var drives = new List<Drive>();
+
+            return Task.Factory.StartNew(() => new DeviceInfoData
+            {
+                ApplicationID = Assembly.GetEntryAssembly().GetName().Name,
+                Drives = drives.ToArray(),
+                Jailbroken = false,
+                Manufacturer = "unknown",
+                MobileOperator = "unknown",
+                Model = "unknown",
+                OS = Environment.OSVersion.Platform.ToString(),
+                TotalMemory = GetTotalMemory(),
+                Version = Environment.OSVersion.VersionString,
+                CpuCount = Environment.ProcessorCount,
+                Locale = CultureInfo.CurrentUICulture.Name
+            });
+        }
+
+        public Task<Stream> GetFileReadStream(string id)
+        {
+            return Task.Factory.StartNew(() => GetFileReadStreamBlocking(id));
+        }
+
+        private Stream GetFileReadStreamBlocking(string id)
+        {
+            if (!Directory.Exists(this.ConfigDirectory))
+            {
+                Directory.CreateDirectory(this.ConfigDirectory);
+            }
+
+            var filename = Path.Combine(this.ConfigDirectory, id);
+            try
+            {
+                return File.OpenRead(filename);
+            } catch (FileNotFoundException)
+            {
+                return File.Create(filename);
+            }
+        }
+
+        public Task<Stream> GetFileWriteStream(string id)
+        {
+            return Task.Factory.StartNew(() => GetFileWriteStreamBlocking(id));
+        }
+
+        public Stream GetFileWriteStreamBlocking(string id)
+        {
+            if (!Directory.Exists(this.ConfigDirectory))
+            {
+                Directory.CreateDirectory(this.ConfigDirectory);
+            }
+
+            var filename = Path.Combine(this.ConfigDirectory, id);
+            return File.OpenWrite(filename);
+        }
+
+        public string[] GetDirectoryListing()
+        {
+            if (!Directory.Exists(this.ConfigDirectory))
+            {
+                Directory.CreateDirectory(this.ConfigDirectory);
+            }
+
+            return Directory.GetFiles(this.ConfigDirectory);
+        }
+
+        public void DeleteFile(string filename)
+        {
+            if (!Directory.Exists(this.ConfigDirectory))
+            {
+                Directory.CreateDirectory(this.ConfigDirectory);
+            }
+
+            try
+            {
+                File.Delete(Path.Combine(this.ConfigDirectory, filename));
+            }
+            catch (Exception ex)
+            {
+                LogDebug("Could not delete file: " + filename + ": " + ex.Message);
+            }
+        }
+
+        public AppState GetAppStateBlocking()
+        {
+            return new AppState
+                       {
+                           Backgrounded = false,
+                           MemoryUse = 1024,
+                           Orientation = "unknown"
+                       };
+        }
+
+        public DeviceState GetDeviceStateBlocking()
+        {
+            return new DeviceState
+                       {
+                           BatteryLevel = 100.0f,
+                           Charging = false,
+                           DeviceOrientation = "unknown",
+                           FreeSpace = 0,
+                           MemoryUse = 0,
+                           MobileOperator = "",
+                           NetworkState = "unknown",
+                           TotalMemory = GetTotalMemory()
+                       };
+        }
+
+        private static long GetTotalMemory()
+        {
+            try
+            {
+                var pc = new PerformanceCounter("Mono Memory", "Total Physical Memory");
+
+                return pc.RawValue;
+            }
+            catch (InvalidOperationException)
+            {
+                return 0;
+            }
+        }
+
+        private string ConfigDirectory
+        {
+            get
+            {
+                if (this.OverrideCacheDirectory != null)
+                {
+                    return this.OverrideCacheDirectory;
+                }
+
+                var storage = global::System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+                return Path.Combine(storage, "XamarinInsights", this.clientNamespaceIdentifier);
+            }
+        }
+
+        public string GetAppVersion()
+        {
+            return this.versionIdentifier;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LogDebug(string message)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LogWarning(string message)
+        {
+            message = "Warning: " + message;
+        }
+
+        public bool IsCompressedStreamSupported()
+        {
+            return CompressionHandler.PerformCompressionCheck();
+        }
+
+        public Stream GetCompressedStream(Stream stream, CompressionMode compressionMode)
+        {
+            throw new NotImplementedException("GZipStream is not supported on this platform");
+        }
+
+
+        public IWebPoster CreateWebPoster()
+        {
+            return new WebPoster40();
+        }
+
+        public IStopwatch GetStopwatch()
+        {
+            return new PlatformStopWatch();
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Xamarin.InsightsCore
+{
+	internal delegate void WebPostBlobWithCallbackCallback(string returnValue);
+}
