@@ -83,7 +83,7 @@ namespace Xamarin.InsightsCore
 		
         public void Initialize (string apiKey)
         {
-            Initialize(new WebApi(apiKey, "https://collector.example/api"));
+            Initialize(new WebApi(apiKey, Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? "https://collector.example/api"));
         }
 
         public void Initialize(WebApi mockWebApi)

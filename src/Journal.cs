@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Text;
-using Xamarin.InsightsCore.IO;
 using System.Linq;
 using System.Collections.Concurrent;
 

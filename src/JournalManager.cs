@@ -6,7 +6,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System;
-using Xamarin.InsightsCore.IO;
 
 namespace Xamarin.InsightsCore
 {

@@ -510,7 +510,7 @@ namespace Xamarin.InsightsCore
 
         public Stream GetCompressedStream(Stream stream, CompressionMode compressionMode)
         {
-            throw new NotImplementedException("GZipStream is not supported on this platform");
+            return CompressionHandler.GetCompressedStream(stream, compressionMode);
         }
 
 

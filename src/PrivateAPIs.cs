@@ -4,7 +4,6 @@
  */
 using System;
 using Xamarin.InsightsCore.States;
-using Xamarin.InsightsCore.States.DeviceStates;
 
 namespace Xamarin.InsightsCore
 {

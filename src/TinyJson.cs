@@ -153,7 +153,7 @@ namespace Xamarin.InsightsCore
 				.Where((property) => !property.GetCustomAttributes(true).OfType<JsonIgnore>().Any())
 				.Where((property) => !property.Name.StartsWith("_"));
 
-			if (Device.DisabledCollectionTypes != DeviceInfoCollectionType.None)
+			if (Device.DisabledCollectionTypes != Insights.CollectionTypes.None)
 			{
 				List<PropertyInfo> newProperties = new List<PropertyInfo>();
 				foreach (PropertyInfo property in returnProperties)
@@ -181,7 +181,7 @@ namespace Xamarin.InsightsCore
 				.Where((field) => !field.GetCustomAttributes(true).OfType<JsonIgnore>().Any())
 				.Where((field) => !field.Name.StartsWith("_"));
 
-			if (Device.DisabledCollectionTypes != DeviceInfoCollectionType.None)
+			if (Device.DisabledCollectionTypes != Insights.CollectionTypes.None)
 			{
 				List<FieldInfo> newFields = new List<FieldInfo>();
 				foreach (FieldInfo field in returnFields)

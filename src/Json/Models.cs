@@ -12,7 +12,6 @@ using System.Collections;
 using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.InsightsCore.States;
-using Xamarin.InsightsCore.States.DeviceStates;
 
 namespace Xamarin.InsightsCore.Json
 {
