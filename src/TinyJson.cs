@@ -159,11 +159,8 @@ namespace Xamarin.InsightsCore
 				foreach (PropertyInfo property in returnProperties)
 				{
 					IEnumerable<JsonFieldType> all = property.GetCustomAttributes(true).OfType<JsonFieldType>();
-					foreach (JsonFieldType attr in all)
-					{
-						if ((attr.IgnoredType & Device.DisabledCollectionTypes) == 0)
-							newProperties.Add(property);
-					}
+					if (all.All(attr => (attr.IgnoredType & Device.DisabledCollectionTypes) == 0))
+						newProperties.Add(property);
 				}
 
 				return newProperties;
@@ -187,11 +184,8 @@ namespace Xamarin.InsightsCore
 				foreach (FieldInfo field in returnFields)
 				{
 					IEnumerable<JsonFieldType> all = field.GetCustomAttributes(true).OfType<JsonFieldType>();
-					foreach (JsonFieldType attr in all)
-					{
-						if ((attr.IgnoredType & Device.DisabledCollectionTypes) == 0)
-							newFields.Add(field);
-					}
+					if (all.All(attr => (attr.IgnoredType & Device.DisabledCollectionTypes) == 0))
+						newFields.Add(field);
 				}
 
 				return newFields;

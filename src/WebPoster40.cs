@@ -82,6 +82,7 @@ namespace Xamarin.InsightsCore
 			postTask.Wait();
 			var result = postTask.Result;
 			Device.PlatformServices.LogDebug("response headers: " + result.Headers);
+			result.Close();
 		}
 
 		public System.Collections.Generic.IDictionary<string, string> TestPing(string host)
@@ -110,6 +111,8 @@ namespace Xamarin.InsightsCore
 				{
 					headers[i] = headerValues[i];
 				}
+
+				result.Close();
 
 				return headers;
 			}
