@@ -126,7 +126,9 @@ namespace Xamarin.InsightsCore
 		public Task LazyPost(string endpoint, int apiRevision, string payload)
 		{
 			QueueCommunication();
-			return CachePost(endpoint, apiRevision, payload);
+			var cached = CachePost(endpoint, apiRevision, payload);
+			cached.Wait();
+			return cached;
 		}
 
 		public void QueueCommunication()
@@ -201,7 +203,7 @@ namespace Xamarin.InsightsCore
 
 		internal void AttemptCommunication()
 		{
-			if (isProcessing) return;
+			if (isProcessing || !networkAvailability.IsActive) return;
 			isProcessing = true;
 
 			if (networkAvailability.TestCommunication(apiHost) == false)
