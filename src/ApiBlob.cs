@@ -24,9 +24,8 @@ namespace Xamarin.InsightsCore
 
         public override bool Equals(object obj)
         {
-            // For all intents and purposes when it comes to the request we really only need
-            // the hash to compare against, this can potentially save serious memory
-            return obj.GetHashCode() == this.GetHashCode();
+            var blob = obj as ApiBlob;
+            return blob != null && blob.Endpoint == this.Endpoint && blob.ApiRevision == this.ApiRevision && blob.DataString == this.DataString;
         }
 
         public override string ToString()

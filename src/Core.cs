@@ -34,7 +34,7 @@ namespace Xamarin.InsightsCore
 			{
 				if (!value)
 				{
-					WebApi.QueueCommunication();
+					WebApi?.QueueCommunication();
 				}
 
 			    disableCollection = value;
@@ -46,9 +46,10 @@ namespace Xamarin.InsightsCore
 			get { return disableDataCommunication; }
             set 
             {
-                WebApi.networkAvailability.IsActive = !value;
+                if (WebApi != null)
+                    WebApi.networkAvailability.IsActive = !value;
                 disableDataCommunication = value;
-				WebApi.QueueCommunication();
+				WebApi?.QueueCommunication();
 			}
 		}
 
@@ -94,6 +95,7 @@ namespace Xamarin.InsightsCore
             }
 
             WebApi = mockWebApi;
+            WebApi.networkAvailability.IsActive = !disableDataCommunication;
 
             Device.PlatformServices.InternalException += HandleInternalException;
             Device.PlatformServices.UnhandledException += PlatformServicesOnUnhandledException;

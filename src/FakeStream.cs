@@ -20,12 +20,15 @@ class FakeStream : MemoryStream
 		{
 			var buffers = new List<byte[]>();
 			var tempBuffer = new byte[4096];
+			Position = 0;
 			int readBytes = Read(tempBuffer, 0, 4096);
+			Array.Resize(ref tempBuffer, readBytes);
 			buffers.Add(tempBuffer);
 			while (readBytes > 0)
 			{
 				tempBuffer = new byte[4096];
 				readBytes = Read(tempBuffer, 0, 4096);
+				Array.Resize(ref tempBuffer, readBytes);
 				buffers.Add(tempBuffer);
 			}
 

@@ -4,7 +4,7 @@
  * delayed check. That check writes the queue, or deletes the file when the queue is empty, once
  * the journal has been quiet for 5 seconds or unsaved for 60. Journals are rebuilt from disk by
  * parsing their filename and reading the stored blobs. Close cancels any pending check, flushes
- * under the lock and then empties the in-memory queue.
+ * under the lock and then empties the in-memory queue, leaving the file.
  */
 using System;
 using System.Collections.Generic;
@@ -141,11 +141,13 @@ namespace Xamarin.InsightsCore {
 			writeJournalCheckCancelToken = new CancellationTokenSource ();
 			// A non-null task marks a check as pending, so repeated changes inside the delay share
 			// one check.
-			writeJournalCheckTask = Utilities.Delay (5000, writeJournalCheckCancelToken.Token).ContinueWith (CheckJournalShouldWrite);
+			writeJournalCheckTask = Utilities.Delay (5000, writeJournalCheckCancelToken.Token).ContinueWith (CheckJournalShouldWrite, TaskContinuationOptions.OnlyOnRanToCompletion);
 		}
 
 		internal void CheckJournalShouldWrite (Task obj)
 		{
+			writeJournalCheckTask = null;
+
 			if (!changeSinceLastWrite)
 				return;
 
@@ -158,6 +160,8 @@ namespace Xamarin.InsightsCore {
 
 				lock (myLock) {
 					hasSomethingToWrite = this.Any ();
+					// Cleared before the write, so a blob enqueued while writing flags the next check.
+					changeSinceLastWrite = false;
 				}
 
 				//There's crap in here
@@ -170,14 +174,10 @@ namespace Xamarin.InsightsCore {
 				}
 
 				OnSavedJournal ();
-				// Cleared only after the write, so a write that throws leaves the change flagged.
-				changeSinceLastWrite = false;
 			} else {
 				//Queue the next write check
 				QueueCheckJournalShouldWrite ();
 			}
-
-			writeJournalCheckTask = null;
 		}
 
 		internal void WriteToDisk() {
@@ -250,7 +250,9 @@ namespace Xamarin.InsightsCore {
 				}
 			}
 
-			Clear ();
+			// Emptied without Clear, whose check would delete the file just written.
+			lock (myLock)
+				base.Clear ();
 		}
 	}
 }

@@ -17,12 +17,12 @@ namespace Xamarin.InsightsCore
 			
 			if (filename == null)
 				return null;
-			// Any read or parse failure yields null, the same as having no journal; the file
-			// itself stays on disk.
+			// Any read or parse failure yields an empty journal for that file, which the caller
+			// deletes before it moves on to the next one.
 			try {
 				return Journal.FromJournalFilenameMangler(filename);
 			} catch (Exception) {
-				return null;
+				return new Journal (filename.ApiKey, filename.JournalName, filename.Timestamp, filename.UniqueKey);
 			}
 		}
 

@@ -58,14 +58,14 @@ namespace Xamarin.InsightsCore
 
         private void MockOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
         {
-            this.UnhandledExceptionEvent(sender, portableUnhandledExceptionEventArgs);
+            this.UnhandledExceptionEvent?.Invoke(sender, portableUnhandledExceptionEventArgs);
         }
 
         private void HandleException(object sender, Exception exception)
         {
 			var args = new PortableUnhandledExceptionEventArgs { Exception = exception };
 			LogDebug("Handling exception: " + exception);
-            this.UnhandledExceptionEvent(sender, args);
+            this.UnhandledExceptionEvent?.Invoke(sender, args);
         }
 
         private void CurrentDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
@@ -403,7 +403,7 @@ namespace Xamarin.InsightsCore
             }
 
             var filename = Path.Combine(this.ConfigDirectory, id);
-            return File.OpenWrite(filename);
+            return File.Create(filename);
         }
 
         public string[] GetDirectoryListing()
@@ -437,7 +437,7 @@ namespace Xamarin.InsightsCore
         {
             return new AppState
                        {
-                           Backgrounded = false,
+                           Backgrounded = isSuspended,
                            MemoryUse = 1024,
                            Orientation = "unknown"
                        };
@@ -462,9 +462,10 @@ namespace Xamarin.InsightsCore
         {
             try
             {
-                var pc = new PerformanceCounter("Mono Memory", "Total Physical Memory");
-
-                return pc.RawValue;
+                using (var pc = new PerformanceCounter("Mono Memory", "Total Physical Memory"))
+                {
+                    return pc.RawValue;
+                }
             }
             catch (InvalidOperationException)
             {

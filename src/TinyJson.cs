@@ -219,14 +219,15 @@ namespace Xamarin.InsightsCore
 			{
 				try
 				{
+					string name = prop.Name;
+					object objVal = prop.GetValue(obj, null);
+					string value = SerializeSomething(objVal, recursionLevel - 1, indent + 1, debug);
+
 					if (!first)
 					{
 						result += debug == JsonDebug.Disabled ? ",\n" : ",";
 					}
 
-					string name = prop.Name;
-					object objVal = prop.GetValue(obj, null);
-					string value = SerializeSomething(objVal, recursionLevel - 1, indent + 1, debug);
 					result += Stylize(BuildKeyValue(name, value), indent + 1, debug, "", "");
 
 					first = false;
@@ -324,7 +325,10 @@ namespace Xamarin.InsightsCore
 						break;
 
 					default:
-						stringBuilder.Append(c);
+						if (c < ' ')
+							stringBuilder.Append("\\u" + ((int)c).ToString("x4"));
+						else
+							stringBuilder.Append(c);
 						break;
 				}
 			}
@@ -427,12 +431,12 @@ namespace Xamarin.InsightsCore
 
 		private static string SerializeNumber(Int64 number)
 		{
-			return ((Double)number).ToString("G", CultureInfo.InvariantCulture);
+			return number.ToString(CultureInfo.InvariantCulture);
 		}
 
 		private static string SerializeNumber(UInt64 number)
 		{
-			return ((Double)number).ToString("G", CultureInfo.InvariantCulture);
+			return number.ToString(CultureInfo.InvariantCulture);
 		}
 
 		private static string SerializeBool(bool value)

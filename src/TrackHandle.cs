@@ -47,11 +47,11 @@ namespace Xamarin.InsightsCore
 
 		public void Stop()
 		{
-			timer.Stop();
-			dataStore["X-Xamarin-Duration"] = timer.ElapsedMilliseconds.ToString();
-
 			if (this.finished)
 				throw new TrackAlreadyFired();
+
+			timer.Stop();
+			dataStore["X-Xamarin-Duration"] = timer.ElapsedMilliseconds.ToString();
 
 			this.finished = true;
 
@@ -68,7 +68,8 @@ namespace Xamarin.InsightsCore
 
 		public void Dispose()
 		{
-			Stop();
+			if (!this.finished)
+				Stop();
 		}
 	}
 }

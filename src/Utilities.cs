@@ -27,9 +27,11 @@ namespace Xamarin.InsightsCore
 			timer = new Timer(foo =>
 			{
 				tcs.SetResult(null);
-				TimersHashSet.Remove(timer);
+				lock (TimersHashSet)
+					TimersHashSet.Remove(timer);
 			});
-			TimersHashSet.Add(timer);
+			lock (TimersHashSet)
+				TimersHashSet.Add(timer);
 			timer.Change(milliseconds, Timeout.Infinite);
 
 			return tcs.Task;
@@ -38,20 +40,29 @@ namespace Xamarin.InsightsCore
 		public static Task Delay(int milliseconds, CancellationToken cancellationToken)
 		{
 			var tcs = new TaskCompletionSource<object>();
+			cancellationToken.Register(() => tcs.TrySetCanceled());
 
-			new Timer(foo =>
+			Timer timer = null;
+			timer = new Timer(foo =>
 			{
 				if (!cancellationToken.IsCancellationRequested)
 					tcs.TrySetResult(null);
-			}).Change(milliseconds, Timeout.Infinite);
+				lock (TimersHashSet)
+					TimersHashSet.Remove(timer);
+			});
+			lock (TimersHashSet)
+				TimersHashSet.Add(timer);
+			timer.Change(milliseconds, Timeout.Infinite);
 
 			return tcs.Task;
 		}
 
 		public static void Sleep(int milliseconds)
 		{
-			var mre = new ManualResetEvent(false);
-			var didWork = mre.WaitOne(milliseconds);
+			using (var mre = new ManualResetEvent(false))
+			{
+				var didWork = mre.WaitOne(milliseconds);
+			}
 		}
 	}
 }

@@ -212,9 +212,10 @@ namespace Xamarin.InsightsCore
 				return;
 			}
 
+			var flushed = Journal;
 			try
 			{
-				FlushJournal(Journal);
+				FlushJournal(flushed);
 			}
 			catch (JournalDidNotFlush e)
 			{
@@ -223,10 +224,13 @@ namespace Xamarin.InsightsCore
 				return;
 			}
 
-			JournalManager.DeleteJournal(Journal.JournalName);
+			lock (myLock)
+			{
+				JournalManager.DeleteJournal(flushed.JournalName);
 
-			// We flushed, but we want a new journal
-			Journal = new Journal(apiKey, Journal);
+				// We flushed, but we want a new journal
+				Journal = new Journal(apiKey, Journal);
+			}
 
 			// Anything leftover can go for another run
 			SendOldJournals();

@@ -116,7 +116,7 @@ namespace Xamarin.InsightsCore
 
 				return headers;
 			}
-			catch (WebException)
+			catch (Exception e) when (e is WebException || e is AggregateException)
 			{
 				return new System.Collections.Generic.Dictionary<string, string>();
 			}

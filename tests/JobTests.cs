@@ -52,10 +52,13 @@ public class JobTests : InsightsTest
 		Thread.Sleep(100);
 		handle.Stop();
 		Assert.Throws<TrackAlreadyFired>(() => handle.Stop());
+		using (var scoped = Insights.TrackTime("Scoped"))
+			scoped.Stop();
 		WaitFor(() => Collector.Tracks("Loaded").Any());
 		var properties = Collector.Tracks("Loaded").Single()["properties"];
 		Assert.Equal("disk", (string)properties["source"]);
 		Assert.InRange(int.Parse((string)properties["x-Xamarin-Duration"]), 100, 10000);
+		WaitFor(() => Collector.Tracks("Scoped").Any());
 	}
 
 	[Fact]
@@ -118,6 +121,20 @@ public class JobTests : InsightsTest
 		Thread.Sleep(8000);
 		Assert.Equal(0, Collector.Pings);
 		Assert.Equal(0, Collector.Posts);
+	}
+
+	[Fact]
+	public void TheDisableSwitchesHoldWhenSetBeforeInitialize()
+	{
+		Insights.DisableDataTransmission = true;
+		Insights.DisableCollection = true;
+		Start();
+		Insights.Track("Hidden");
+		Insights.DisableCollection = false;
+		Insights.Track("Kept");
+		Thread.Sleep(8000);
+		Assert.Equal(0, Collector.Pings);
+		Assert.Equal(new[] { "Kept" }, Device.Core.WebApi.Journal.Select(blob => (string)Newtonsoft.Json.Linq.JObject.Parse(blob.DataString)["trackId"]));
 	}
 
 	[Fact]

@@ -14,15 +14,21 @@ public class RuleTests : InsightsTest
 		Device.PlatformServices = new PlatformServices("1.0", "tests", CacheDir);
 	}
 
+	// Sets CompressionHandler's cached check; null makes the next call check again.
+	static void SetCompression(bool? compressed)
+	{
+		var check = typeof(CompressionHandler);
+		check.GetField("checkPerformed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, compressed.HasValue);
+		check.GetField("cachedCheckResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, compressed == true);
+	}
+
 	[Theory]
 	[InlineData(true)]
 	[InlineData(false)]
 	public void AJournalIsWrittenGzipOrPlainAndReadBack(bool compressed)
 	{
 		UseCacheDir();
-		var check = typeof(CompressionHandler);
-		check.GetField("checkPerformed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-		check.GetField("cachedCheckResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, compressed);
+		SetCompression(compressed);
 		try
 		{
 			var journal = new Journal(ApiKey);
@@ -36,7 +42,7 @@ public class RuleTests : InsightsTest
 		}
 		finally
 		{
-			check.GetField("cachedCheckResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+			SetCompression(null);
 		}
 	}
 
@@ -75,12 +81,70 @@ public class RuleTests : InsightsTest
 	public void OldJournalsAreFoundSentAndDeleted()
 	{
 		UseCacheDir();
-		var old = new Journal(ApiKey, "XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", Utilities.GetUnixTimestamp() - 100, "old",
-			new[] { new ApiBlob("track", 3, "{\"trackId\": \"From an old run\"}") });
-		old.WriteToDisk();
-		Start();
-		WaitFor(() => Collector.Tracks("From an old run").Any() && Collector.Tracks("X-App-State", "Started").Any());
-		WaitFor(() => !File.Exists(Path.Combine(CacheDir, old.JournalName)));
+		SetCompression(true);
+		try
+		{
+			var old = new Journal(ApiKey, "XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", Utilities.GetUnixTimestamp() - 100, "old",
+				new[] { new ApiBlob("track", 3, "{\"trackId\": \"From an old run\"}") });
+			old.WriteToDisk();
+			var corrupt = Path.Combine(CacheDir, "XamarinInsightsJournalv2-" + (old.Timestamp - 100) + "-" + ApiKey + "-corrupt.json.gz");
+			File.WriteAllText(corrupt, "not gzip");
+			Start();
+			WaitFor(() => Collector.Tracks("From an old run").Any() && Collector.Tracks("X-App-State", "Started").Any());
+			WaitFor(() => !File.Exists(Path.Combine(CacheDir, old.JournalName)) && !File.Exists(corrupt));
+		}
+		finally
+		{
+			SetCompression(null);
+		}
+	}
+
+	[Fact]
+	public void AJournalIsWrittenOnceQuietAndAClosedOneKeepsItsFile()
+	{
+		UseCacheDir();
+		var journal = new Journal(ApiKey);
+		journal.Enqueue(new ApiBlob("track", 3, "first"));
+		var closed = new Journal(ApiKey, new[] { new ApiBlob("track", 3, "closed") });
+		closed.Close();
+		Thread.Sleep(3000);
+		journal.Enqueue(new ApiBlob("track", 3, "second"));
+		WaitFor(() => File.Exists(Path.Combine(CacheDir, journal.JournalName)));
+		Assert.Equal(new[] { "first", "second" }, IOWriter.ReadBlobImage(journal.JournalName).Select(blob => blob.DataString));
+		Assert.Equal("closed", IOWriter.ReadBlobImage(closed.JournalName).Single().DataString);
+
+		var cancel = new CancellationTokenSource();
+		var delay = Utilities.Delay(100, cancel.Token);
+		cancel.Cancel();
+		Assert.True(delay.ContinueWith(task => { }).Wait(2000));
+		Assert.True(delay.IsCanceled);
+	}
+
+	class Partly
+	{
+		public int A { get { return 1; } }
+		public int B { get { throw new InvalidOperationException(); } }
+		public int C { get { return 3; } }
+	}
+
+	[Fact]
+	public void SerializingSkipsAFailingPropertyAndStaysJson()
+	{
+		var json = Newtonsoft.Json.Linq.JObject.Parse(TinyJson.Serialize(new Partly()));
+		Assert.Equal(1, (int)json["a"]);
+		Assert.Null(json["b"]);
+		Assert.Equal(3, (int)json["c"]);
+	}
+
+	[Fact]
+	public void AFakeStreamHandsOnWhatWasWritten()
+	{
+		var stream = new FakeStream();
+		stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+		byte[] handed = null;
+		stream.IsDisposing += (sender, args) => handed = args.ReadBuffer;
+		stream.Dispose();
+		Assert.Equal(new byte[] { 1, 2, 3 }, handed);
 	}
 
 	[Fact]
@@ -99,6 +163,7 @@ public class RuleTests : InsightsTest
 	{
 		Collector.Pong = false;
 		Start();
+		Assert.Empty(new WebPoster40().TestPing("http://localhost:1/api"));
 		WaitFor(() => Collector.Pings > 0);
 		Thread.Sleep(500);
 		Assert.Equal(0, Collector.Posts);

@@ -103,8 +103,8 @@ namespace Xamarin.InsightsCore.Json
 
 		public override string ToString ()
 		{
-			// Returns the sum, not a pair: the defaults 600 and 800 give "1400".
-			return (Width + Height).ToString ();
+			// The defaults give "600x800".
+			return Width + "x" + Height;
 		}
 	}
 
