@@ -18,24 +18,24 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                SavedEventHandler upheaval = SavedToDisk;
-                SavedEventHandler obj;
+                SavedEventHandler current = SavedToDisk;
+                SavedEventHandler previous;
 
                 do
                 {
-                    obj = upheaval;
-                    upheaval = System.Threading.Interlocked.CompareExchange(ref SavedToDisk, (SavedEventHandler)Delegate.Combine(obj, value), obj);
-                } while (upheaval != obj);
+                    previous = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref SavedToDisk, (SavedEventHandler)Delegate.Combine(previous, value), previous);
+                } while (current != previous);
             }
             remove
             {
-                SavedEventHandler upheaval = SavedToDisk;
-                SavedEventHandler obj;
+                SavedEventHandler current = SavedToDisk;
+                SavedEventHandler previous;
                 do
                 {
-                    obj = upheaval;
-                    upheaval = System.Threading.Interlocked.CompareExchange(ref SavedToDisk, (SavedEventHandler)Delegate.Remove(obj, value), obj);
-                } while (upheaval != obj);
+                    previous = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref SavedToDisk, (SavedEventHandler)Delegate.Remove(previous, value), previous);
+                } while (current != previous);
             }
         }
 

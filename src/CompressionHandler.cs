@@ -58,9 +58,9 @@ namespace Xamarin.InsightsCore
 				Stream gs = Device.PlatformServices.GetCompressedStream(ms, CompressionMode.Compress);
 				gs.Write(inputBytes, 0, inputBytes.Length);
 				gs.Flush();
-				byte[] comressedBytes = ms.ToArray();
+				byte[] compressedBytes = ms.ToArray();
 
-				if (ByteArrayEquals(inputBytes, comressedBytes))
+				if (ByteArrayEquals(inputBytes, compressedBytes))
 				{
 					cachedCheckResult = false;
 					return cachedCheckResult;

@@ -87,14 +87,14 @@ namespace Xamarin.InsightsCore
             Initialize(new WebApi(apiKey, Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? "https://collector.example/api"));
         }
 
-        public void Initialize(WebApi mockWebApi)
+        public void Initialize(WebApi webApi)
         {
             if (WebApi != null)
             {
                 return;
             }
 
-            WebApi = mockWebApi;
+            WebApi = webApi;
             WebApi.networkAvailability.IsActive = !disableDataCommunication;
 
             Device.PlatformServices.InternalException += HandleInternalException;
@@ -355,8 +355,8 @@ namespace Xamarin.InsightsCore
 
 	    internal bool DeviceInfoChanged(DeviceInfoData deviceInfoData)
 	    {
-			string device_info_from_disk = IOWriter.ReadDiskImage ("xamInsightsDeviceInfo.hash");
-			return string.Compare (device_info_from_disk, deviceInfoData.GetRepresentation (), StringComparison.CurrentCulture) != 0;
+			string deviceInfoFromDisk = IOWriter.ReadDiskImage ("xamInsightsDeviceInfo.hash");
+			return string.Compare (deviceInfoFromDisk, deviceInfoData.GetRepresentation (), StringComparison.CurrentCulture) != 0;
 	    }
 
         private void DeviceInfoCheck(bool forceUpdate = false)
@@ -376,7 +376,7 @@ namespace Xamarin.InsightsCore
             }
         }
 		
-		internal void WriteStoredDeviceInfohash(DeviceInfoData deviceInfoData)
+		internal void WriteStoredDeviceInfoHash(DeviceInfoData deviceInfoData)
 		{
 			IOWriter.WriteDiskImage ("xamInsightsDeviceInfo.hash", deviceInfoData.GetRepresentation());
 		}

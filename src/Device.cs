@@ -69,8 +69,8 @@ namespace Xamarin.InsightsCore
 					    return 0;
 				    byte[] buffer = new byte[diskReadStream.Length];
 				    diskReadStream.Read(buffer, 0, (int)diskReadStream.Length);
-				    var stringToWrite = new System.Text.UTF8Encoding().GetString(buffer, 0, buffer.Length);
-				    return stringToWrite.GetHashCode();
+				    var storedDeviceInfo = new System.Text.UTF8Encoding().GetString(buffer, 0, buffer.Length);
+				    return storedDeviceInfo.GetHashCode();
 			    }
             });
         }

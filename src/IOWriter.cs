@@ -120,10 +120,10 @@ namespace Xamarin.InsightsCore
             List<ApiBlob> blobList = new List<ApiBlob>();
             string dataString = ReadDiskImage(fileName);
 
-            const string registex = @"\s*{(?:(?:\s*""apiRevision"":\s?(?<apiRevision>\d+),?)|(?:\s*""dataString"":\s?""(?<dataString>(?:[^""\\]|\\.)*)"",?)|(?:\s*""endpoint"":\s?""(?<endpoint>.*?)"",?)|(?:\s*""getType"":\s?""(?<getType>.*?)"",?))+\s*}";
-            var endpointReg = new Regex(registex);
+            const string blobPattern = @"\s*{(?:(?:\s*""apiRevision"":\s?(?<apiRevision>\d+),?)|(?:\s*""dataString"":\s?""(?<dataString>(?:[^""\\]|\\.)*)"",?)|(?:\s*""endpoint"":\s?""(?<endpoint>.*?)"",?)|(?:\s*""getType"":\s?""(?<getType>.*?)"",?))+\s*}";
+            var blobMatcher = new Regex(blobPattern);
 
-            var matches = endpointReg.Matches(dataString);
+            var matches = blobMatcher.Matches(dataString);
             foreach (Match match in matches)
             {
                 try

@@ -78,25 +78,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.UnhandledExceptionEvent;
-                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                var current = this.UnhandledExceptionEvent;
+                EventHandler<PortableUnhandledExceptionEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.UnhandledExceptionEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.UnhandledExceptionEvent, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = this.UnhandledExceptionEvent;
-                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                var current = this.UnhandledExceptionEvent;
+                EventHandler<PortableUnhandledExceptionEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.UnhandledExceptionEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.UnhandledExceptionEvent, remaining, previous);
+                } while (current != previous);
             }
         }
 
@@ -104,25 +104,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.InsightsInternalException;
-                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                var current = this.InsightsInternalException;
+                EventHandler<PortableUnhandledExceptionEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.InsightsInternalException, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.InsightsInternalException, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = this.InsightsInternalException;
-                EventHandler<PortableUnhandledExceptionEventArgs> handler2;
+                var current = this.InsightsInternalException;
+                EventHandler<PortableUnhandledExceptionEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableUnhandledExceptionEventArgs> value2 = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableUnhandledExceptionEventArgs>>(ref this.InsightsInternalException, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<PortableUnhandledExceptionEventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.InsightsInternalException, remaining, previous);
+                } while (current != previous);
             }
         }
 
@@ -130,25 +130,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.BackgroundedChanged;
-                EventHandler<BackgroundedChangedEventArgs> handler2;
+                var current = this.BackgroundedChanged;
+                EventHandler<BackgroundedChangedEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<BackgroundedChangedEventArgs> value2 = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<BackgroundedChangedEventArgs>>(ref this.BackgroundedChanged, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.BackgroundedChanged, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = this.BackgroundedChanged;
-                EventHandler<BackgroundedChangedEventArgs> handler2;
+                var current = this.BackgroundedChanged;
+                EventHandler<BackgroundedChangedEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<BackgroundedChangedEventArgs> value2 = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<BackgroundedChangedEventArgs>>(ref this.BackgroundedChanged, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<BackgroundedChangedEventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.BackgroundedChanged, remaining, previous);
+                } while (current != previous);
             }
         }
 
@@ -156,25 +156,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.TerminatingEvent;
-                EventHandler<EventArgs> handler2;
+                var current = this.TerminatingEvent;
+                EventHandler<EventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.TerminatingEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<EventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.TerminatingEvent, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = TerminatingEvent;
-                EventHandler<EventArgs> handler2;
+                var current = TerminatingEvent;
+                EventHandler<EventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<EventArgs> value2 = (EventHandler<EventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<EventArgs>>(ref this.TerminatingEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<EventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.TerminatingEvent, remaining, previous);
+                } while (current != previous);
             }
         }
 
@@ -182,25 +182,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.NewCrashBlobEvent;
-                EventHandler<PortableCrashBlobEventArgs> handler2;
+                var current = this.NewCrashBlobEvent;
+                EventHandler<PortableCrashBlobEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableCrashBlobEventArgs> value2 = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableCrashBlobEventArgs>>(ref this.NewCrashBlobEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.NewCrashBlobEvent, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = this.NewCrashBlobEvent;
-                EventHandler<PortableCrashBlobEventArgs> handler2;
+                var current = this.NewCrashBlobEvent;
+                EventHandler<PortableCrashBlobEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<PortableCrashBlobEventArgs> value2 = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PortableCrashBlobEventArgs>>(ref this.NewCrashBlobEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<PortableCrashBlobEventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.NewCrashBlobEvent, remaining, previous);
+                } while (current != previous);
             }
         }
 
@@ -208,25 +208,25 @@ namespace Xamarin.InsightsCore
         {
             add
             {
-                var handler = this.NetworkChangedEvent;
-                EventHandler<FuzzyNetworkChangeEventArgs> handler2;
+                var current = this.NetworkChangedEvent;
+                EventHandler<FuzzyNetworkChangeEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<FuzzyNetworkChangeEventArgs> value2 = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<FuzzyNetworkChangeEventArgs>>(ref this.NetworkChangedEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var combined = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.NetworkChangedEvent, combined, previous);
+                } while (current != previous);
             }
             remove
             {
-                var handler = this.NetworkChangedEvent;
-                EventHandler<FuzzyNetworkChangeEventArgs> handler2;
+                var current = this.NetworkChangedEvent;
+                EventHandler<FuzzyNetworkChangeEventArgs> previous;
                 do
                 {
-                    handler2 = handler;
-                    EventHandler<FuzzyNetworkChangeEventArgs> value2 = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<FuzzyNetworkChangeEventArgs>>(ref this.NetworkChangedEvent, value2, handler2);
-                } while (handler != handler2);
+                    previous = current;
+                    var remaining = (EventHandler<FuzzyNetworkChangeEventArgs>)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.NetworkChangedEvent, remaining, previous);
+                } while (current != previous);
             }
         }
 

@@ -24,7 +24,7 @@ namespace Xamarin.InsightsCore
 			var tcs = new TaskCompletionSource<object>();
 
 			Timer timer = null;
-			timer = new Timer(foo =>
+			timer = new Timer(state =>
 			{
 				tcs.SetResult(null);
 				lock (TimersHashSet)
@@ -43,7 +43,7 @@ namespace Xamarin.InsightsCore
 			cancellationToken.Register(() => tcs.TrySetCanceled());
 
 			Timer timer = null;
-			timer = new Timer(foo =>
+			timer = new Timer(state =>
 			{
 				if (!cancellationToken.IsCancellationRequested)
 					tcs.TrySetResult(null);

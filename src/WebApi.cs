@@ -64,21 +64,21 @@ namespace Xamarin.InsightsCore
 			LazyPost("device", deviceInfo.ApiRevision, deviceInfo.ToString());
 		}
 
-		public void SubmitException(Exception exception, ReportSeverity warningLevel, string Source = "")
+		public void SubmitException(Exception exception, ReportSeverity warningLevel, string source = "")
 		{
 			Device.PlatformServices.LogDebug(exception.ToString());
 
 			var rawException = RawException.GetRawException(exception, warningLevel);
-			rawException.Source = Source;
+			rawException.Source = source;
 			LazyPost("crash", rawException.ApiRevision, rawException.ToString());
 		}
 
-		public void SubmitExceptionAndSave(Exception exception, ReportSeverity warningLevel, string Source = "")
+		public void SubmitExceptionAndSave(Exception exception, ReportSeverity warningLevel, string source = "")
 		{
 			Device.PlatformServices.LogDebug(exception.ToString());
 
 			var rawException = RawException.GetRawException(exception, warningLevel);
-			rawException.Source = Source;
+			rawException.Source = source;
 
 			LazyPost("crash", rawException.ApiRevision, rawException.ToString());
 			SaveBlocking();

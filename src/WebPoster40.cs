@@ -107,9 +107,9 @@ namespace Xamarin.InsightsCore
 
 				var headerValues = result.Headers;
 
-				foreach (var i in headerValues.AllKeys)
+				foreach (var key in headerValues.AllKeys)
 				{
-					headers[i] = headerValues[i];
+					headers[key] = headerValues[key];
 				}
 
 				result.Close();
