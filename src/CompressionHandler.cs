@@ -12,14 +12,11 @@ namespace Xamarin.InsightsCore
 	{
 		public static Stream GetCompressedStream(Stream stream, CompressionMode mode)
 		{
-			Stream inner = stream;
-			Stream gs = new GZipStream(
-				inner,
+			return new GZipStream(
+				stream,
 				mode == CompressionMode.Compress
 				? System.IO.Compression.CompressionMode.Compress
 				: System.IO.Compression.CompressionMode.Decompress);
-
-			return gs;
 		}
 
 		static bool ByteArrayEquals(byte[] arr1, byte[] arr2)
@@ -44,7 +41,7 @@ namespace Xamarin.InsightsCore
 		static bool cachedCheckResult;
 		public static bool PerformCompressionCheck()
 		{
-			if (checkPerformed == true)
+			if (checkPerformed)
 			{
 				return cachedCheckResult;
 			}

@@ -119,8 +119,7 @@ namespace Xamarin.InsightsCore
         
         private void OnNetworkChanged(object sender, FuzzyNetworkChangeEventArgs fuzzyNetworkChangeEventArgs)
         {
-        	var e = fuzzyNetworkChangeEventArgs.State;
-            WebApi.networkAvailability.NetworkState = e;
+            WebApi.networkAvailability.NetworkState = fuzzyNetworkChangeEventArgs.State;
             WebApi.QueueCommunication();
         }
 		
@@ -131,11 +130,9 @@ namespace Xamarin.InsightsCore
 				return;
 			}
 
-			var blob = args.Blob;
-			var type = args.BlobType;
             try
             {
-				WebApi.SubmitCrashBlob (blob, type);				
+				WebApi.SubmitCrashBlob (args.Blob, args.BlobType);				
             }
         	catch (Exception e)
             {
@@ -413,8 +410,7 @@ namespace Xamarin.InsightsCore
 			}
 
 			Device.PlatformServices.UnhandledException -= PlatformServicesOnUnhandledException;
-            var exception = portableUnhandledExceptionEventArgs.Exception;
-            OnUnhandledException (exception);
+            OnUnhandledException (portableUnhandledExceptionEventArgs.Exception);
         }
 
         private void TaskSchedulerOnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs unobservedTaskExceptionEventArgs)

@@ -15,9 +15,7 @@ namespace Xamarin.InsightsCore
 		/// <returns>String.</returns>
 		public string GetStackTrace(Exception exception)
 		{
-			var message = exception.StackTrace;
-
-			return message;
+			return exception.StackTrace;
 		}
 
 		/// <summary>
@@ -36,9 +34,7 @@ namespace Xamarin.InsightsCore
 		/// <returns>The logs.</returns>
 		public IEnumerable<Log> GatherLogs()
 		{
-			var logs = new List<Log>();
-
-			return logs;
+			return new List<Log>();
 		}
 
 		private IEnumerable GatherFrameData(Exception exception)
@@ -76,9 +72,9 @@ namespace Xamarin.InsightsCore
 			result["frames"] = GatherFrameData(exception);
 
 			// get all inner exceptions
-			if (exception is AggregateException)
+			var aggregate = exception as AggregateException;
+			if (aggregate != null)
 			{
-				var aggregate = exception as AggregateException;
 				var innerValues = new List<IDictionary>();
 				foreach (var innerException in aggregate.InnerExceptions)
 				{

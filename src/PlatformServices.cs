@@ -70,8 +70,7 @@ namespace Xamarin.InsightsCore
 
         private void CurrentDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
         {
-            var exception = (Exception)unhandledExceptionEventArgs.ExceptionObject;
-            HandleException(sender, exception);
+            HandleException(sender, (Exception)unhandledExceptionEventArgs.ExceptionObject);
         }
 
         public event EventHandler<PortableUnhandledExceptionEventArgs> UnhandledException
@@ -482,7 +481,7 @@ namespace Xamarin.InsightsCore
                     return this.OverrideCacheDirectory;
                 }
 
-                var storage = global::System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var storage = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
                 return Path.Combine(storage, "XamarinInsights", this.clientNamespaceIdentifier);
             }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Xamarin.InsightsCore;
-
 namespace Xamarin.InsightsCore
 {
 	class TrackAlreadyFired : Exception { }

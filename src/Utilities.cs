@@ -61,7 +61,7 @@ namespace Xamarin.InsightsCore
 		{
 			using (var mre = new ManualResetEvent(false))
 			{
-				var didWork = mre.WaitOne(milliseconds);
+				mre.WaitOne(milliseconds);
 			}
 		}
 	}

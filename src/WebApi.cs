@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
 
-using Xamarin.InsightsCore;
-
 using DeviceInfo = Xamarin.InsightsCore.Json.DeviceInfo;
 using RawException = Xamarin.InsightsCore.Json.RawException;
 
@@ -262,16 +260,14 @@ namespace Xamarin.InsightsCore
 			{
 				if (e is WebPostFailed)
 				{
-					var wpf = e as WebPostFailed;
-					Device.PlatformServices.LogDebug("WebPostFailed: " + wpf.Response);
+					Device.PlatformServices.LogDebug("WebPostFailed: " + ((WebPostFailed)e).Response);
 				}
 
 				if (e is WebException)
 				{
 					Device.PlatformServices.LogDebug("WebException raised");
 
-					var we = e as WebException;
-					Device.PlatformServices.LogDebug(we.Message);
+					Device.PlatformServices.LogDebug(e.Message);
 				}
 
 				Device.PlatformServices.LogDebug("Journal did not flush: " + e.Message);

@@ -25,7 +25,7 @@ namespace Xamarin.InsightsCore
 		/// </summary>
 		private static Task<WebResponse> Submit(WebRequest request, string json, WebPosterCompression compressionType = WebPosterCompression.None)
 		{
-			Task<WebResponse> postTask = Task.Factory.StartNew(() =>
+			return Task.Factory.StartNew(() =>
 				{
 					if (json.Length > 0)
 					{
@@ -40,13 +40,11 @@ namespace Xamarin.InsightsCore
 						writeTask.Wait();
 					}
 
-					var responseTask = Task.Factory.FromAsync<WebResponse>(request.BeginGetResponse, response => { return request.EndGetResponse(response); }, TaskCreationOptions.None);
+					var responseTask = Task.Factory.FromAsync<WebResponse>(request.BeginGetResponse, request.EndGetResponse, TaskCreationOptions.None);
 					responseTask.Wait();
 
 					return responseTask.Result;
 				});
-
-			return postTask;
 		}
 
 		public void WebPostString(string endpoint, string json, WebPosterCompression compressionType = WebPosterCompression.GZip)
@@ -105,11 +103,9 @@ namespace Xamarin.InsightsCore
 
 				var headers = new System.Collections.Generic.Dictionary<string, string>();
 
-				var headerValues = result.Headers;
-
-				foreach (var key in headerValues.AllKeys)
+				foreach (var key in result.Headers.AllKeys)
 				{
-					headers[key] = headerValues[key];
+					headers[key] = result.Headers[key];
 				}
 
 				result.Close();

@@ -230,12 +230,10 @@ namespace Xamarin.InsightsCore.Json
 		{
 			// Both calls block until the platform returns app and device state, captured at report
 			// time.
-			var exceptionNotChildOfInsights = new RawException (exception, warningLevel) {
+			return new RawException (exception, warningLevel) {
 				AppState = Device.PlatformServices.GetAppStateBlocking (),
 				DeviceState = Device.PlatformServices.GetDeviceStateBlocking (),
 			};
-
-			return exceptionNotChildOfInsights;
 		}
 
 	}
