@@ -65,8 +65,8 @@ namespace Xamarin.InsightsCore
 			return silentDisable || DisableCollection;
 	    }
 		
-	    private readonly CachedString cachedIdentity = new CachedString("xamInsightsIdentity.hash", false);
-	    private readonly CachedString cachedDeviceInfo = new CachedString("xamInsightsDeviceInfo.hash", false);
+	    private readonly CachedString cachedIdentity = new CachedString(Resources.StoredIdentityHash, false);
+	    private readonly CachedString cachedDeviceInfo = new CachedString(Resources.StoredDeviceInfoHash, false);
 
         private void HandleInternalException(object source, PortableUnhandledExceptionEventArgs arguments)
         {
@@ -79,12 +79,12 @@ namespace Xamarin.InsightsCore
 			silentDisable = arguments.DisableInsights;
 
 			Device.PlatformServices.LogDebug("Internal Exception Detected: " + e);
-			WebApi.SubmitExceptionAndSave(e, ReportSeverity.Error, "X-Unhandled-Exception");
+			WebApi.SubmitExceptionAndSave(e, ReportSeverity.Error, Resources.UnhandledExceptionNote);
         }
 		
         public void Initialize (string apiKey)
         {
-            Initialize(new WebApi(apiKey, Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? "https://collector.example/api"));
+            Initialize(new WebApi(apiKey, Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? WebApi.API_HOST));
         }
 
         public void Initialize(WebApi webApi)
@@ -103,7 +103,7 @@ namespace Xamarin.InsightsCore
             TaskScheduler.UnobservedTaskException += TaskSchedulerOnUnobservedTaskException;
 
             Utilities.Delay (5000).ContinueWith(task => DeviceInfoCheck());
-            Track("X-App-State", new Dictionary<string, string> {{"Status", "Started"}});
+            Track(Resources.TrackStrings.AppState, new Dictionary<string, string> {{Resources.TrackStrings.AppStatus, Resources.TrackStrings.AppStarted}});
             Device.PlatformServices.BackgroundStateChange += (sender, change) => OnBackgroundStateChange(change.IsBackgrounded);
 
             Device.PlatformServices.Terminating += (source, args) => OnTerminating();
@@ -241,7 +241,7 @@ namespace Xamarin.InsightsCore
 
 			try
 			{
-				WebApi.SubmitException (exception, warningLevel, "X-Handled-Exception");
+				WebApi.SubmitException (exception, warningLevel, Resources.HandledExceptionNote);
 			}	
 			catch (Exception e)
 			{
@@ -323,7 +323,7 @@ namespace Xamarin.InsightsCore
 			Device.PlatformServices.LogDebug("Background state change event");
 			try
 			{
-				Track ("X-App-State", new Dictionary<string, string> { { "Status", backgroundState ? "Background" : "Resumed" } });
+				Track (Resources.TrackStrings.AppState, new Dictionary<string, string> { { Resources.TrackStrings.AppStatus, backgroundState ? Resources.TrackStrings.AppBackgrounded : Resources.TrackStrings.AppResumed } });
 			}
 			catch (Exception e)
 			{
@@ -341,7 +341,7 @@ namespace Xamarin.InsightsCore
 			try
 			{
 
-				Track ("X-App-State", new Dictionary<string, string> { { "Status", "Terminated" } });
+				Track (Resources.TrackStrings.AppState, new Dictionary<string, string> { { Resources.TrackStrings.AppStatus, Resources.TrackStrings.AppTerminated } });
 				WebApi.SaveBlocking ();
 			}
 			catch(Exception e)
@@ -352,7 +352,7 @@ namespace Xamarin.InsightsCore
 
 	    internal bool DeviceInfoChanged(DeviceInfoData deviceInfoData)
 	    {
-			string deviceInfoFromDisk = IOWriter.ReadDiskImage ("xamInsightsDeviceInfo.hash");
+			string deviceInfoFromDisk = IOWriter.ReadDiskImage (Resources.StoredDeviceInfoHash);
 			return string.Compare (deviceInfoFromDisk, deviceInfoData.GetRepresentation (), StringComparison.CurrentCulture) != 0;
 	    }
 
@@ -375,7 +375,7 @@ namespace Xamarin.InsightsCore
 		
 		internal void WriteStoredDeviceInfoHash(DeviceInfoData deviceInfoData)
 		{
-			IOWriter.WriteDiskImage ("xamInsightsDeviceInfo.hash", deviceInfoData.GetRepresentation());
+			IOWriter.WriteDiskImage (Resources.StoredDeviceInfoHash, deviceInfoData.GetRepresentation());
 		}
         private void OnUnhandledException(Exception exception)
         {
@@ -392,8 +392,8 @@ namespace Xamarin.InsightsCore
             Device.PlatformServices.LogDebug(exception.ToString());
             try
             {
-                Track ("X-App-State", new Dictionary<string, string> { { "Status", "Crashed" } });
-				WebApi.SubmitExceptionAndSave(exception, ReportSeverity.Error, "X-Unhandled-Exception");
+                Track (Resources.TrackStrings.AppState, new Dictionary<string, string> { { Resources.TrackStrings.AppStatus, Resources.TrackStrings.AppCrashed } });
+				WebApi.SubmitExceptionAndSave(exception, ReportSeverity.Error, Resources.UnhandledExceptionNote);
             }
             catch (Exception)
             {

@@ -61,7 +61,7 @@ namespace Xamarin.InsightsCore
 	    {
 		    return Task.Factory.StartNew(() =>
 		    {
-			    Task<Stream> readTask = platformServices.GetFileReadStream("xamInsightsDeviceInfo.hash");
+			    Task<Stream> readTask = platformServices.GetFileReadStream(Resources.StoredDeviceInfoHash);
 			    readTask.Wait();
 			    using (Stream diskReadStream = readTask.Result)
 			    {

@@ -120,8 +120,7 @@ namespace Xamarin.InsightsCore
             List<ApiBlob> blobList = new List<ApiBlob>();
             string dataString = ReadDiskImage(fileName);
 
-            const string blobPattern = @"\s*{(?:(?:\s*""apiRevision"":\s?(?<apiRevision>\d+),?)|(?:\s*""dataString"":\s?""(?<dataString>(?:[^""\\]|\\.)*)"",?)|(?:\s*""endpoint"":\s?""(?<endpoint>.*?)"",?)|(?:\s*""getType"":\s?""(?<getType>.*?)"",?))+\s*}";
-            var blobMatcher = new Regex(blobPattern);
+            var blobMatcher = new Regex(Resources.JournalDeSerializeMatcher);
 
             var matches = blobMatcher.Matches(dataString);
             foreach (Match match in matches)

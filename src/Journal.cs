@@ -58,7 +58,7 @@ namespace Xamarin.InsightsCore {
 			
 		}
 
-		public Journal(string apikey) : this(apikey, "XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", Utilities.GetUnixTimestamp(), GenerateRandomString())
+		public Journal(string apikey) : this(apikey, Resources.JournalFilename, Utilities.GetUnixTimestamp(), GenerateRandomString())
 		{
 
 		}
@@ -86,7 +86,7 @@ namespace Xamarin.InsightsCore {
 			if (uniqueKey == null)
 				uniqueKey = GenerateRandomString ();
 
-			JournalName = string.Format ("XamarinInsightsJournalv2-{0}-{1}-{2}.json.gz", timestamp, apiKey, uniqueKey);
+			JournalName = string.Format (Resources.JournalFilename, timestamp, apiKey, uniqueKey);
 		}
 
 		public string JsonRepresentation {

@@ -29,7 +29,7 @@ namespace Xamarin.InsightsCore
 		{
 			// The pattern is unanchored, so a full path containing the name still matches and
 			// JournalName keeps the whole input.
-			var matcher = new System.Text.RegularExpressions.Regex ("XamarinInsightsJournalv2-(?<timestamp>\\d+)-(?<apikey>[A-Za-z0-9]+)-(?<uniquekey>[A-Za-z0-9]+).json.gz");
+			var matcher = new System.Text.RegularExpressions.Regex (Resources.JournalFilenameMatch);
 			if (string.IsNullOrEmpty (filename) || !matcher.IsMatch (filename))
 				throw new JournalFilenameIsNotValid (filename);
 

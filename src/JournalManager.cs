@@ -30,7 +30,7 @@ namespace Xamarin.InsightsCore
 		{
 			Device.PlatformServices.LogDebug ("New filelisting: " + listing);
 
-			var filenameMatcher = new System.Text.RegularExpressions.Regex ("XamarinInsightsJournalv2-(?<timestamp>\\d+)-(?<apikey>[A-Za-z0-9]+)-(?<uniquekey>[A-Za-z0-9]+).json.gz");
+			var filenameMatcher = new System.Text.RegularExpressions.Regex (Resources.JournalFilenameMatch);
 
 			// Orders numerically by timestamp, so files stamped 1500 and 1200 give 1200; OrderBy
 			// is stable, so equal stamps keep listing order.

@@ -39,7 +39,7 @@ namespace Xamarin.InsightsCore
 			IsActive = true;
 			NetworkState = FuzzyNetworkState.Unlimited;
 
-			lastCommunicationTimeCache = new CachedString ("xamInsightsLastCommunicationTime.cache", true);
+			lastCommunicationTimeCache = new CachedString (Resources.StoredLastCommunicationTime, true);
 			try {
 				// A missing or unparsable cache falls back to 0, so a limited network is allowed
 				// at once.
@@ -78,9 +78,9 @@ namespace Xamarin.InsightsCore
 		public bool TestCommunication(string apiHost)
 		{
 			var dict = clientPoster.TestPing (apiHost);
-			IsActive = dict.ContainsKey ("X-Pong");
+			IsActive = dict.ContainsKey (Resources.PingOkayReply);
 
-			if (dict.ContainsKey ("X-Request-DeviceInfo")) {
+			if (dict.ContainsKey (Resources.PingRequestDeviceInfoReply)) {
 				MessageBus.FireEvent (MessageBusEvent.SendDeviceInfo);
 			}
 

@@ -438,7 +438,7 @@ namespace Xamarin.InsightsCore
                        {
                            Backgrounded = isSuspended,
                            MemoryUse = 1024,
-                           Orientation = "unknown"
+                           Orientation = Orientation.Unknown
                        };
         }
 
@@ -448,11 +448,11 @@ namespace Xamarin.InsightsCore
                        {
                            BatteryLevel = 100.0f,
                            Charging = false,
-                           DeviceOrientation = "unknown",
+                           DeviceOrientation = Orientation.Unknown,
                            FreeSpace = 0,
                            MemoryUse = 0,
                            MobileOperator = "",
-                           NetworkState = "unknown",
+                           NetworkState = Network.Unknown,
                            TotalMemory = GetTotalMemory()
                        };
         }

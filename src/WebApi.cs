@@ -16,7 +16,7 @@ namespace Xamarin.InsightsCore
 
 	class WebApi
 	{
-		const string API_HOST = "https://collector.example/api";
+		internal const string API_HOST = "https://collector.example/api";
 
 		readonly string apiHost;
 		readonly string apiKey;
@@ -59,7 +59,7 @@ namespace Xamarin.InsightsCore
 		{
 			Device.PlatformServices.LogDebug(deviceInfo.ToString());
 
-			LazyPost("device", deviceInfo.ApiRevision, deviceInfo.ToString());
+			LazyPost(Resources.Api.Device, deviceInfo.ApiRevision, deviceInfo.ToString());
 		}
 
 		public void SubmitException(Exception exception, ReportSeverity warningLevel, string source = "")
@@ -68,7 +68,7 @@ namespace Xamarin.InsightsCore
 
 			var rawException = RawException.GetRawException(exception, warningLevel);
 			rawException.Source = source;
-			LazyPost("crash", rawException.ApiRevision, rawException.ToString());
+			LazyPost(Resources.Api.Crash, rawException.ApiRevision, rawException.ToString());
 		}
 
 		public void SubmitExceptionAndSave(Exception exception, ReportSeverity warningLevel, string source = "")
@@ -78,14 +78,14 @@ namespace Xamarin.InsightsCore
 			var rawException = RawException.GetRawException(exception, warningLevel);
 			rawException.Source = source;
 
-			LazyPost("crash", rawException.ApiRevision, rawException.ToString());
+			LazyPost(Resources.Api.Crash, rawException.ApiRevision, rawException.ToString());
 			SaveBlocking();
 		}
 
 		public void SubmitCrashBlob(byte[] blob, string type)
 		{
 			var crashBlob = new Xamarin.InsightsCore.Json.CrashBlob(blob, type);
-			LazyPost("crashblob", crashBlob.ApiRevision, crashBlob.ToString());
+			LazyPost(Resources.Api.CrashBlob, crashBlob.ApiRevision, crashBlob.ToString());
 		}
 
 		public void SubmitIdentifyInformation(string uid, string key, string value)
@@ -101,13 +101,13 @@ namespace Xamarin.InsightsCore
 			Device.PlatformServices.LogDebug(uid);
 
 			var identity = new Xamarin.InsightsCore.Json.Identity(uid, data);
-			LazyPost("identity", identity.ApiRevision, identity.ToString());
+			LazyPost(Resources.Api.Identity, identity.ApiRevision, identity.ToString());
 		}
 
 		public void SubmitTrackInformation(string trackIdentifier, IDictionary<string, string> trackTable)
 		{
 			var track = new Xamarin.InsightsCore.Json.Track(trackIdentifier, trackTable);
-			LazyPost("track", track.ApiRevision, track.ToString());
+			LazyPost(Resources.Api.Track, track.ApiRevision, track.ToString());
 		}
 
 		/// <summary>
@@ -283,7 +283,7 @@ namespace Xamarin.InsightsCore
 
 		void WebPostEntireJournal(Journal journal)
 		{
-			var url = string.Format("{0}/{1}?apikey={2}", apiHost, "collected", apiKey);
+			var url = string.Format("{0}/{1}?apikey={2}", apiHost, Resources.Api.Collected, apiKey);
 			Device.PlatformServices.LogDebug("Sending to collected");
 
 			clientPoster.WebPostString(url, journal.JsonRepresentation, WebPosterCompression.GZip);
@@ -295,7 +295,7 @@ namespace Xamarin.InsightsCore
 			{
 				lock (myLock)
 				{
-					if (Journal.Timestamp != Utilities.GetUnixTimestamp() && Journal.Count > 0 && Journal.ApproximateJournalSizeInBytes >= 262144)
+					if (Journal.Timestamp != Utilities.GetUnixTimestamp() && Journal.Count > 0 && Journal.ApproximateJournalSizeInBytes >= Resources.MaxJournalSize)
 					{
 						var completeJournal = Journal;
 						Journal = new Journal(apiKey);
