@@ -36,7 +36,7 @@ namespace Xamarin.InsightsCore {
 		Task writeJournalCheckTask;
 		private bool changeSinceLastWrite;
 
-			public Journal(string apikey, IEnumerable<ApiBlob> blobs) : this(apikey)
+		public Journal(string apikey, IEnumerable<ApiBlob> blobs) : this(apikey)
 		{
 			lock (myLock) {
 				foreach (var blob in blobs)
@@ -144,7 +144,7 @@ namespace Xamarin.InsightsCore {
 			writeJournalCheckTask = Utilities.Delay (5000, writeJournalCheckCancelToken.Token).ContinueWith (CheckJournalShouldWrite, TaskContinuationOptions.OnlyOnRanToCompletion);
 		}
 
-		internal void CheckJournalShouldWrite (Task obj)
+		internal void CheckJournalShouldWrite (Task delayTask)
 		{
 			writeJournalCheckTask = null;
 

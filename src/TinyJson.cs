@@ -214,8 +214,8 @@ namespace Xamarin.InsightsCore
 			bool first = true;
 
 			// Properties
-			var pr = GetProperties(obj);
-			foreach (PropertyInfo prop in pr)
+			var properties = GetProperties(obj);
+			foreach (PropertyInfo prop in properties)
 			{
 				try
 				{
@@ -236,8 +236,8 @@ namespace Xamarin.InsightsCore
 			}
 
 			// Fields
-			var fi = GetFields(obj);
-			foreach (FieldInfo field in fi.Where(
+			var fields = GetFields(obj);
+			foreach (FieldInfo field in fields.Where(
 				(FieldInfo f) => !f.GetCustomAttributes(true).OfType<JsonIgnore>().Any()
 			))
 			{

@@ -126,17 +126,17 @@ namespace Xamarin.InsightsCore
 			switch (compressionType)
 			{
 				case WebPosterCompression.None:
-					var jsonb = new UTF8Encoding().GetBytes(content);
-					stream.Write(jsonb, 0, jsonb.Length);
+					var jsonBytes = new UTF8Encoding().GetBytes(content);
+					stream.Write(jsonBytes, 0, jsonBytes.Length);
 					stream.Flush();
 					break;
 
 				case WebPosterCompression.GZip:
 					byte[] gzipBuffer = System.Text.Encoding.UTF8.GetBytes(content);
-					var gzipdeflater = Device.PlatformServices.GetCompressedStream(stream, States.CompressionMode.Compress);
-					using (gzipdeflater)
+					var gzipStream = Device.PlatformServices.GetCompressedStream(stream, States.CompressionMode.Compress);
+					using (gzipStream)
 					{
-						gzipdeflater.Write(gzipBuffer, 0, gzipBuffer.Length);
+						gzipStream.Write(gzipBuffer, 0, gzipBuffer.Length);
 					}
 
 					stream.Flush();
